@@ -130,13 +130,13 @@ public partial class MainWindow : Window
 
     private void OnTagExpired(string idd)
     {
-        // Removes one row per call: the oldest row with this serial, whether active or not.
+        // Removes every row with this serial, whether active or not: ReaderService raises this once
+        // per tag, when its last sighting, and so each of its rows, is older than the cutoff.
         for (int i = ScannedTags.Count - 1; i >= 0; i--)
         {
             if (ScannedTags[i].Snr == idd)
             {
                 ScannedTags.RemoveAt(i);
-                return;
             }
         }
     }

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using FEDM;
-using Wpf.Ui.Appearance;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
 
 namespace TagWatch;
 
@@ -203,8 +201,8 @@ public class ReaderService : IUsbListener, IDisposable
 
         while (!token.IsCancellationRequested)
         {
-            // While unlicensed no inventory runs, but CheckInactive still does, so known tags
-            // still go inactive and expire.
+            // While unlicensed no inventory runs, but each cycle counts as a missed one and
+            // CheckInactive still runs, so known tags still go inactive and expire.
             if (_licensed)
             {
                 try
@@ -216,6 +214,7 @@ public class ReaderService : IUsbListener, IDisposable
                     // Loop survives exceptions on individual cycles.
                 }
             }
+            else _cycleCount++;
 
             CheckInactive();
 
@@ -242,8 +241,8 @@ public class ReaderService : IUsbListener, IDisposable
             param.setMode(0x80, true);
             ret = reader.hm().inventory(true, param);
         }
-        // Counted only when inventory returns. A cycle that throws earlier does not advance the
-        // missed-cycle count used by CheckInactive.
+        // Counted only when inventory returns. A licensed cycle that throws earlier does not
+        // advance the missed-cycle count used by CheckInactive.
         _cycleCount++;
 
         var now    = DateTime.UtcNow;

@@ -227,6 +227,6 @@ public static class TagFormatConverter
         return new ConversionResult(model, warnings);
     }
 
-    private static string SplitCamelCase(string s)
+    internal static string SplitCamelCase(string s)
         => System.Text.RegularExpressions.Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ");
 }
