@@ -40,7 +40,6 @@ public class ReaderModule : IDisposable
         if (!connector.Reader.IsPlugged)
             return _lastError = Status.ReaderNotFound;
         _reader = connector.Reader;
-        _hm = new Hm(this);
         return _lastError = Status.Ok;
     }
 
