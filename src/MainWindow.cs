@@ -235,7 +235,9 @@ public partial class MainWindow : Window
         _pendingEditIdd = tag.Snr;
         _readerService?.RequestFullRead(tag.Snr);
         Mouse.OverrideCursor = Cursors.Wait;
-        _statusBeforeEditWait = StatusText.Text;
+        // A wait that replaces an earlier one keeps the status from before that one.
+        if (!StatusText.Text.StartsWith("Reading tag"))
+            _statusBeforeEditWait = StatusText.Text;
         StatusText.Text = "Reading tag " + tag.Snr + " — keep it on the reader…";
         // Stops any earlier timer so a stale tick cannot cancel the new wait.
         _editWaitTimer?.Stop();
@@ -302,6 +304,7 @@ public partial class MainWindow : Window
             {
                 TagFormat.Niso => "NISO",
                 TagFormat.ThreeM => "3M",
+                TagFormat.Unknown => "—",
                 _ => ""
             };
             // The row is updated before the write requests are made. AFI is written even when

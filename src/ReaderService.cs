@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Windows;
+using System.Windows.Threading;
 using FEDM;
 
 namespace TagWatch;
@@ -12,6 +13,7 @@ public class ReaderService : IUsbListener, IDisposable
     private readonly TagDecoder _decoder = new();
     private FEDM.ReaderModule? _reader;
     private CancellationTokenSource? _inventoryCts;
+    private Task? _inventoryTask;
 
     // ------------------------------------------------------------------
     // Pending-write queues. Written from UI thread, drained on inventory
@@ -106,6 +108,8 @@ public class ReaderService : IUsbListener, IDisposable
 
     private void Connect(FEDM.Connector connector, string deviceSerial)
     {
+        // A reader may come again without a gone event; its loop ends before its module goes.
+        StopInventoryLoop();
         _reader?.Dispose();
         _reader = new FEDM.ReaderModule(FEDM.RequestMode.UniDirectional);
         _reader.connect(connector);
@@ -179,12 +183,19 @@ public class ReaderService : IUsbListener, IDisposable
     {
         _inventoryCts = new CancellationTokenSource();
         var token     = _inventoryCts.Token;
-        Task.Run(() => InventoryLoop(token), token);
+        _inventoryTask = Task.Run(() => InventoryLoop(token), token);
     }
 
+    /// <summary>
+    /// Waits for the loop to end, so the reader and the collections are not released under it.
+    /// The loop's dispatches are cancelled with it, so a wait on the UI thread cannot deadlock.
+    /// </summary>
     private void StopInventoryLoop()
     {
         _inventoryCts?.Cancel();
+        try { _inventoryTask?.Wait(); }
+        catch (AggregateException) { }   // a loop cancelled before it ran, or inside a dispatch
+        _inventoryTask = null;
         _inventoryCts?.Dispose();
         _inventoryCts = null;
     }
@@ -207,7 +218,7 @@ public class ReaderService : IUsbListener, IDisposable
             {
                 try
                 {
-                    RunInventory(reader);
+                    RunInventory(reader, token);
                 }
                 catch (Exception)
                 {
@@ -216,7 +227,7 @@ public class ReaderService : IUsbListener, IDisposable
             }
             else _cycleCount++;
 
-            CheckInactive();
+            CheckInactive(token);
 
             // Wait(token) throws on cancel, so StopInventoryLoop ends the loop within one
             // interval.
@@ -231,7 +242,7 @@ public class ReaderService : IUsbListener, IDisposable
     // writes are handed off via _pendingAfiWrites / _pendingPayloadWrites /
     // _pendingLocks (drained here via ConcurrentDictionary), so a UI write can
     // never collide with anything else on this reader's hm().
-    private void RunInventory(FEDM.ReaderModule reader)
+    private void RunInventory(FEDM.ReaderModule reader, CancellationToken token)
     {
         int ret = reader.hm().inventory(true);
         // A return of 148 leads to up to 10 more inventory calls with parameter mode 0x80.
@@ -260,7 +271,7 @@ public class ReaderService : IUsbListener, IDisposable
             bool firstSeen  = !_lastSeen.ContainsKey(idd);
             // Mutually exclusive with firstSeen: the tag is known but was marked inactive.
             bool reactivated = _lastSeen.ContainsKey(idd) && !_activeTags.Contains(idd);
-            // Each request is consumed once, by the first cycle in which its tag appears.
+            // Each request is consumed once, by the first cycle that stages its tag.
             bool hasPendingAfiWrite     = _pendingAfiWrites.TryRemove(idd, out var pendingAfi);
             bool hasPendingPayloadWrite = _pendingPayloadWrites.TryRemove(idd, out var pendingPayload);
             bool hasPendingFullRead     = _pendingFullReads.TryRemove(idd, out _);
@@ -303,6 +314,10 @@ public class ReaderService : IUsbListener, IDisposable
                 // below.
                 if (handler is null)
                 {
+                    // The requests taken above wait for the next cycle, unless a newer one came.
+                    if (hasPendingPayloadWrite) _pendingPayloadWrites.TryAdd(idd, pendingPayload!);
+                    if (hasPendingFullRead)     _pendingFullReads.TryAdd(idd, 1);
+                    if (hasPendingLock)         _pendingLocks.TryAdd(idd, lockBlocks);
                     // Only drop all trace of this tag on first discovery — never on a
                     // re-read/reactivation: a momentary handler failure on an already-known
                     // tag must not erase its history/display.
@@ -331,9 +346,9 @@ public class ReaderService : IUsbListener, IDisposable
         {
             var capturedIdd = idd;
             if (firstSeen)
-                Dispatch(() => OnTagAppeared?.Invoke(capturedIdd));
+                Dispatch(() => OnTagAppeared?.Invoke(capturedIdd), token);
             else if (reactivated)
-                Dispatch(() => OnTagReactivated?.Invoke(capturedIdd));
+                Dispatch(() => OnTagReactivated?.Invoke(capturedIdd), token);
 
             // Payload first, then lock, so the blocks hold the new payload before they are locked.
             if (pendingPayload is not null)
@@ -368,13 +383,13 @@ public class ReaderService : IUsbListener, IDisposable
                 pendingAfi = desired;
 
             var final = result with { ShouldEmit = shouldEmit, PendingAfi = pendingAfi };
-            Dispatch(() => OnTagDecoded?.Invoke(final));
+            Dispatch(() => OnTagDecoded?.Invoke(final), token);
         }
     }
 
     public static readonly TimeSpan InactiveTimeout = TimeSpan.FromMilliseconds(1000);
 
-    private void CheckInactive()
+    private void CheckInactive(CancellationToken token)
     {
         // Inactive tags last seen before the history cutoff expire; active tags
         // missing for InactiveMissedCycles consecutive cycles become inactive.
@@ -405,7 +420,7 @@ public class ReaderService : IUsbListener, IDisposable
                 _activeTags.Remove(idd);
                 _readSucceeded.Remove(idd);
                 _desiredAfi.Remove(idd);
-                Dispatch(() => OnTagInactive?.Invoke(idd));
+                Dispatch(() => OnTagInactive?.Invoke(idd), token);
             }
         }
 
@@ -418,7 +433,7 @@ public class ReaderService : IUsbListener, IDisposable
                 _activeTags.Remove(idd);
                 _readSucceeded.Remove(idd);
                 _desiredAfi.Remove(idd);
-                Dispatch(() => OnTagExpired?.Invoke(idd));
+                Dispatch(() => OnTagExpired?.Invoke(idd), token);
             }
         }
     }
@@ -447,9 +462,10 @@ public class ReaderService : IUsbListener, IDisposable
 
     /// <summary>
     /// Invoke blocks until the UI handler returns, so slow handlers delay the next inventory cycle.
+    /// A cancelled token drops the call, or ends its wait with OperationCanceledException.
     /// </summary>
-    private static void Dispatch(Action action) =>
-        Application.Current.Dispatcher.Invoke(action);
+    private static void Dispatch(Action action, CancellationToken token = default) =>
+        Application.Current.Dispatcher.Invoke(action, DispatcherPriority.Send, token);
 
     public void Dispose()
     {
