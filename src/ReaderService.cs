@@ -286,8 +286,7 @@ public class ReaderService : IUsbListener, IDisposable
             }
             else if (firstSeen || reactivated)
             {
-                var lm = _securityMode;
-                switch (lm)
+                switch (_securityMode)
                 {
                     case SecurityMode.Sensitize:   _desiredAfi[idd] = LibraryAfi.Sensitized;    break;
                     case SecurityMode.Desensitize: _desiredAfi[idd] = LibraryAfi.Desensitized; break;
@@ -344,11 +343,10 @@ public class ReaderService : IUsbListener, IDisposable
 
         foreach (var (idd, handler, firstSeen, reactivated, pendingPayload, targetAfi, allowMetadataFallback, lockBlocks) in staged)
         {
-            var capturedIdd = idd;
             if (firstSeen)
-                Dispatch(() => OnTagAppeared?.Invoke(capturedIdd), token);
+                Dispatch(() => OnTagAppeared?.Invoke(idd), token);
             else if (reactivated)
-                Dispatch(() => OnTagReactivated?.Invoke(capturedIdd), token);
+                Dispatch(() => OnTagReactivated?.Invoke(idd), token);
 
             // Payload first, then lock, so the blocks hold the new payload before they are locked.
             if (pendingPayload is not null)
