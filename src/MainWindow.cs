@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinFormsScreen = System.Windows.Forms.Screen;
 using WinForms = System.Windows.Forms;
 using Drawing = System.Drawing;
 
@@ -68,8 +67,8 @@ public partial class MainWindow : Window
 
     private static string AppVersion()
     {
-        var asm = System.Reflection.Assembly.GetExecutingAssembly();
-        var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        var asm = Assembly.GetExecutingAssembly();
+        var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                    ?? asm.GetName().Version?.ToString(3) ?? "?";
         // Drops build metadata after '+', so "1.4.0+abc" shows as "1.4.0". A '+' at index 0 leaves
         // the text unchanged.
@@ -216,10 +215,9 @@ public partial class MainWindow : Window
             }
             if (target?.TagData != null)
             {
-                Tag captured = target;
                 // Deferred so this callback returns before the modal editor blocks inside
                 // ShowDialog.
-                Dispatcher.BeginInvoke(() => OpenTagEditor(captured));
+                Dispatcher.BeginInvoke(() => OpenTagEditor(target));
             }
             else
             {
