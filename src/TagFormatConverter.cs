@@ -228,5 +228,5 @@ public static class TagFormatConverter
     }
 
     internal static string SplitCamelCase(string s)
-        => System.Text.RegularExpressions.Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ");
+        => Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ");
 }
