@@ -13,11 +13,6 @@ public class TagDecoder
     /// </summary>
     private const int FallbackBlockCount = 8;
 
-    /// <summary>
-    /// Both encoders produce whole 4-byte blocks.
-    /// </summary>
-    private const int BlockSize = 4;
-
     private const byte NisoDsfid = 0x06;
     private const byte ThreeMDsfid = 0x00;
 
@@ -98,7 +93,7 @@ public class TagDecoder
     {
         byte[] bytes = Encode(model);
         if (bytes.Length == 0) return;
-        if (handler.writeMultipleBlocks(0, bytes.Length / BlockSize, bytes) == 0)
+        if (handler.writeMultipleBlocks(0, bytes.Length / TagLock.BlockSize, bytes) == 0)
             handler.writeDsfid(model.Format == TagFormat.Niso ? NisoDsfid : ThreeMDsfid);
     }
 

@@ -4,7 +4,7 @@ namespace TagWatch;
 /// fields sit in write-locked blocks.
 internal static class TagLock
 {
-    private const int BlockSize = 4;
+    internal const int BlockSize = 4;
 
     public static bool RangeLocked(bool[]? blockLocked, int startByte, int lenBytes)
     {
